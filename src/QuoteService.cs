@@ -48,6 +48,11 @@ namespace Alnonex.Service.H5Sdk
         private static bool isAlreadyDropToL1Level = false;//是否已处理L2降级 
 
         private static int serviceIndex = 0;//服务器索引
+
+        static QuoteService()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);//gbk
+        }
         /// <summary>
         /// 服务器名字初始化成功回调
         /// </summary>
