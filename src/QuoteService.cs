@@ -1459,7 +1459,7 @@ namespace Alnonex.Service.H5Sdk
                     {
                         // Matches on delegate equality plus method, so the same callback is never
                         // attached twice to one code.
-                        if (vitem == callBackFunc && vitem.Method == callBackFunc.Method)
+                        if (vitem.Equals(callBackFunc) && vitem.Method == callBackFunc.Method)
                         { 
                             isExist = true;
                             break;
@@ -1552,7 +1552,7 @@ namespace Alnonex.Service.H5Sdk
                         {
                             foreach (Delegate vitem in subList[action.Key].GetInvocationList())
                             {
-                                if (vitem == callBackFunc && vitem.Method == callBackFunc.Method)
+                                if (vitem.Equals(callBackFunc) && vitem.Method == callBackFunc.Method)
                                 {
                                     skey.Add(action.Key);
                                     break;
@@ -2372,7 +2372,7 @@ namespace Alnonex.Service.H5Sdk
                 bool isExist = false;
                 foreach (Delegate vitem in delArry)
                 {
-                    if (vitem == callBackFunc && vitem.Method == callBackFunc.Method)
+                    if (vitem.Equals(callBackFunc) && vitem.Method == callBackFunc.Method)
                     { 
                         isExist = true;
                         break;
@@ -2495,7 +2495,7 @@ namespace Alnonex.Service.H5Sdk
                             // Matching keys are collected before any of them is modified.
                             foreach (Delegate vitem in subList[action.Key].GetInvocationList())
                             {
-                                if (vitem == callBackFunc && vitem.Method == callBackFunc.Method)
+                                if (vitem.Equals(callBackFunc) && vitem.Method == callBackFunc.Method)
                                 {
                                     skey.Add(action.Key);
                                     break;

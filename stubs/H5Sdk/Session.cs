@@ -221,8 +221,9 @@ namespace Alnonex.H5.SDK
             try
             {
                 Stream stream = tcp.GetStream();
-                for (HsCommMessage message; (message = HsCommMessage.Read(stream)) != null;)
+                for (HsCommMessage read; (read = HsCommMessage.Read(stream)) != null;)
                 {
+                    HsCommMessage message = read;
                     if (message.Kind != PacketKind.Answer)
                         events.Add(() => OnReceivedEvent?.Invoke(this, message));
                     else if (pending.TryRemove(message.Serial, out var answer))

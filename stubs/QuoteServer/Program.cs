@@ -368,7 +368,7 @@ class QuoteServer
     static JsonObject Sec(IRecord r) => Secs.FirstOrDefault(s => Str(s, 48) == r.GetItem(48).GetString(0) && Mic(Str(s, 167)) == Mic(r.GetItem(167).GetString(0)));
     static string Mic(string code) => code.Split('.')[0];
     static string Str(JsonObject o, int tag) => (string)o[tag.ToString()] ?? "";
-    static long Num(JsonNode n) => n is JsonValue v && v.TryGetValue(out long l) ? l : 0;
+    static long Num(JsonNode n) => n is JsonValue && long.TryParse(n.ToJsonString(), out long l) ? l : 0;
     static List<string> Days(JsonObject s, string key) => (s?[key]?.AsObject().Select(d => d.Key) ?? new string[0]).OrderBy(d => d).ToList();
 
     static IEnumerable<IRecord> Records(IGroup group)
@@ -394,10 +394,10 @@ class QuoteServer
             }
             else if (field.Value.GetValueKind() == JsonValueKind.String)
                 r.GetItem(tag).SetString((string)field.Value);
-            else if (field.Value.AsValue().TryGetValue(out long l))
+            else if (long.TryParse(field.Value.ToJsonString(), out long l))
                 r.GetItem(tag).SetInt64(l);
             else
-                r.GetItem(tag).SetDouble((double)field.Value);
+                r.GetItem(tag).SetDouble(double.Parse(field.Value.ToJsonString(), CultureInfo.InvariantCulture));
         }
         return r;
     }

@@ -28,6 +28,7 @@ namespace Alnonex.Service.H5Sdk.Tests
                 "--data", Path.Combine(AppContext.BaseDirectory, "data", "quotes.json"), "--name", name, "--max-sessions", maxSessions.ToString() })
                 info.ArgumentList.Add(arg);
             process = Process.Start(info);
+            process.ErrorDataReceived += (s, e) => Console.Error.WriteLine(name + ": " + e.Data);
             process.BeginErrorReadLine();
             string line = process.StandardOutput.ReadLine();
             Name = name;
