@@ -175,9 +175,7 @@ class QuoteServer
     {
         a.GetItem(20007).SetString(name);
         a.GetItem(20008).SetInt64(long.Parse(DateTime.Now.ToString("yyyyMMddHHmmss")));
-        IGroup markets = a.SetGroup(20052);
-        foreach (JsonObject market in Markets)
-            Fill(markets.AddRecord(), market);
+        FillGroup(a.Body, 20052, Markets);
     }
 
     static void MsgFile(HsCommMessage q, HsCommMessage a)
@@ -204,11 +202,9 @@ class QuoteServer
     {
         string prefix = q.GetItem(48).GetString(0).ToUpperInvariant();
         List<string> mics = Records(q.GetGroup(20022)).Select(r => Mic(r.GetItem(167).GetString(0))).ToList();
-        IGroup found = a.SetGroup(20030);
-        foreach (JsonObject s in Secs.Where(s => mics.Contains(Mic(Str(s, 167)))
-                     && (Str(s, 48).StartsWith(prefix) || (s["20122"]?.AsArray().Any(p => Str(p.AsObject(), 20119).StartsWith(prefix)) ?? false)))
-                 .Take((int)q.GetItem(20062).GetInt32(0)))
-            Fill(found.AddRecord(), s);
+        FillGroup(a.Body, 20030, Secs.Where(s => mics.Contains(Mic(Str(s, 167)))
+                && (Str(s, 48).StartsWith(prefix) || (s["20122"]?.AsArray().Any(p => Str(p.AsObject(), 20119).StartsWith(prefix)) ?? false)))
+            .Take((int)q.GetItem(20062).GetInt32(0)));
     }
 
     /// <summary>Sorts the given codes, or else all codes of the given markets, by the quote field named in 20066.</summary>
@@ -223,9 +219,7 @@ class QuoteServer
         chosen = chosen.Skip((int)q.GetItem(50002).GetInt32(0));
         if (q.GetItem(20047).GetInt32(0) > 0)
             chosen = chosen.Take((int)q.GetItem(20047).GetInt32(0));
-        IGroup sorted = a.SetGroup(20070);
-        foreach (JsonObject s in chosen)
-            Fill(sorted.AddRecord(), s);
+        FillGroup(a.Body, 20070, chosen);
     }
 
     /// <summary>6001: one day (20041, 0 = the latest, less 20042 days) from minute 10014 on; 6007: the last five days.</summary>
@@ -235,7 +229,7 @@ class QuoteServer
         List<string> days = Days(s, "trend");
         List<string> picked;
         if (q.FunctionID == 6007)
-            picked = days.Skip(Math.Max(0, days.Count - 5)).ToList();
+            picked = days.TakeLast(5).ToList();
         else
         {
             uint date = q.GetItem(20041).GetInt32(0);
@@ -263,12 +257,10 @@ class QuoteServer
         if (q.FunctionID == 6003)
             sent = bars.Where(b => Num(b["20041"]) >= q.GetItem(20048).GetInt32(0) && Num(b["20041"]) <= q.GetItem(20049).GetInt32(0)).ToList();
         else
-            sent = q.GetItem(20046).GetInt32(0) == 1 ? bars.Take(count).ToList() : bars.Skip(Math.Max(0, bars.Count - count)).ToList();
+            sent = q.GetItem(20046).GetInt32(0) == 1 ? bars.Take(count).ToList() : bars.TakeLast(count).ToList();
         a.GetItem(48).SetString(Str(s, 48));
         a.GetItem(115).SetInt32(q.FunctionID == 6003 || sent.Count == bars.Count ? 1u : 0u);
-        IGroup group = a.SetGroup(20050);
-        foreach (JsonObject bar in sent)
-            Fill(group.AddRecord(), bar);
+        FillGroup(a.Body, 20050, sent);
     }
 
     /// <summary>The trades of day 20041 (0 = the latest): 20047 from the start (6005 Forward) or the end.</summary>
@@ -281,9 +273,7 @@ class QuoteServer
         List<JsonObject> trades = day == null ? new List<JsonObject>() : s["trades"][day].AsArray().Select(t => t.AsObject()).ToList();
         int count = (int)q.GetItem(20047).GetInt32(0);
         bool forward = q.FunctionID == 6005 && q.GetItem(20046).GetInt32(0) == 1;
-        IGroup group = a.SetGroup(106);
-        foreach (JsonObject trade in forward ? trades.Take(count) : trades.Skip(Math.Max(0, trades.Count - count)))
-            Fill(group.AddRecord(), trade);
+        FillGroup(a.Body, 106, forward ? trades.Take(count) : trades.TakeLast(count));
     }
 
     static void Feed()
@@ -377,6 +367,13 @@ class QuoteServer
             yield return group.GetRecord(i);
     }
 
+    static void FillGroup(IRecord r, int tag, IEnumerable<JsonObject> objects)
+    {
+        IGroup group = r.SetGroup(tag);
+        foreach (JsonObject o in objects)
+            Fill(group.AddRecord(), o);
+    }
+
     static void Quote(IRecord r, JsonObject s) => Fill(Fill(r, s), s["quote"].AsObject());
 
     /// <summary>Writes each tag of the object: a text, a whole number, a fraction, or an array as a group of records.</summary>
@@ -387,11 +384,7 @@ class QuoteServer
             if (!int.TryParse(field.Key, out int tag))
                 continue;
             if (field.Value is JsonArray array)
-            {
-                IGroup group = r.SetGroup(tag);
-                foreach (JsonNode n in array)
-                    Fill(group.AddRecord(), n.AsObject());
-            }
+                FillGroup(r, tag, array.Select(n => n.AsObject()));
             else if (field.Value.GetValueKind() == JsonValueKind.String)
                 r.GetItem(tag).SetString((string)field.Value);
             else if (long.TryParse(field.Value.ToJsonString(), out long l))
