@@ -158,18 +158,13 @@ namespace Alnonex.H5.SDK
         {
             Task.Run(() =>
             {
-                Close();
+                Disconnect();
                 Reconnect(ip, port);
             });
         }
 
         /// <summary>Closes quietly: no event, no retry.</summary>
         public void Disconnect()
-        {
-            Close();
-        }
-
-        private void Close()
         {
             closing = true;
             Logon = false;
