@@ -2617,8 +2617,8 @@ namespace Alnonex.Service.H5Sdk
             {
                 IRecord priceRcd1;
                 Trend trend;
-                decimal total = (decimal)-1.0000000000;
-                decimal balance = (decimal)-1.0000000000;
+                decimal total = (decimal)0.0000000000;
+                decimal balance = (decimal)0.0000000000;
                 int t = 0;
 
                 MarketInfo marketInfo = allMarketGroup.FirstOrDefault(q => q.FinanceMic == formatedMic);

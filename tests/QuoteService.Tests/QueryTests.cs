@@ -216,7 +216,8 @@ namespace Alnonex.Service.H5Sdk.Tests
         {
             List<Trend> trends = QuoteService.SynGetDay5Trend("XSHG.ESA", "600000");
             Assert.Equal(new[] { 20261210, 20261210, 20261210, 20261211, 20261211, 20261211 }, trends.Select(t => t.marketDate));
-            Assert.Equal(new[] { 150000m, 70000m, 300000m, 250000m, 250000m }, trends.Skip(1).Select(t => t.businessAmount));
+            Assert.Equal(new[] { 200000m, 150000m, 70000m, 300000m, 250000m, 250000m }, trends.Select(t => t.businessAmount));
+            Assert.Equal(2010000m, trends[0].businessBalance);
         }
 
         [Fact]
