@@ -252,9 +252,9 @@ namespace Alnonex.Service.H5Sdk
 
         public static bool SDKLogin(List<H5Session> sessionList, string appKey, string appSecret, int timeout = 10000)
         {
+            SDKLoginEvent.Reset();
             MeasureVelocimetry();//测速
 
-            SDKLoginEvent.Reset();
             // Waits at most 3000 ms for the first success or for completion, then carries on
             // either way. On a timeout, each session keeps whatever Ip it already had.
             SDKLoginEvent.WaitOne(3000);
@@ -477,6 +477,8 @@ namespace Alnonex.Service.H5Sdk
             if (marketInfo == null)
             {
                 UcfContext.LogInfo("该市场行情基本信息无法获取：GetKline");
+                requestHsCommMessage.Dispose();
+                answerHsCommMessage.Dispose();
                 return kline;
             }
             // Uses the first quote type of the market for the scale, whichever instrument type was
@@ -621,6 +623,8 @@ namespace Alnonex.Service.H5Sdk
             if (marketInfo == null)
             {
                 UcfContext.LogInfo("该市场行情基本信息无法获取：GetKlineByRange");
+                requestHsCommMessage.Dispose();
+                answerHsCommMessage.Dispose();
                 return kline;
             }
             HQType checkHQType = marketInfo.HQTypeGroup.FirstOrDefault();
@@ -1371,7 +1375,7 @@ namespace Alnonex.Service.H5Sdk
                     {
                         // Before a new code is added, the callback is taken off every other
                         // market. It then listens on this market only.
-                        TryRemoveSubscribe(callBackFunc);
+                        TryRemoveSubscribe(callBackFunc, formatedMic);
                         IRecord spotRecord = spotCodeGroup.AddRecord();
                         spotRecord.GetItem(48).SetString(item.SecuCode);
                         spotRecord.GetItem(167).SetString(mic);
@@ -1696,6 +1700,8 @@ namespace Alnonex.Service.H5Sdk
                 return "";
             }
             byte[] file = answerHsCommMessage.GetItem(96).GetRawData(0);
+            requestHsCommMessage.Dispose();
+            answerHsCommMessage.Dispose();
             // An empty payload is returned as an empty string. Otherwise the bytes are decoded as
             // gbk.
             if (file.Length - 0 == 0)
@@ -2074,8 +2080,8 @@ namespace Alnonex.Service.H5Sdk
                     if (marketInfo == null)
                     {
                         UcfContext.LogInfo("该市场行情基本信息无法获取：GetLatestTick");
-                        // Returns without disposing the request or answer when the market info is
-                        // not cached.
+                        request.Dispose();
+                        response.Dispose();
                         return;
                     }
                     HQType checkHQType = marketInfo.HQTypeGroup.FirstOrDefault(q=> spotData.HqTypeCode.Contains(q.HQTypeCode));
@@ -2118,6 +2124,7 @@ namespace Alnonex.Service.H5Sdk
                 request.GetItem(48).SetString(spotData.ProdCode);
                 request.GetItem(167).SetString(spotData.HqTypeCode);
                 request.GetItem(20041).SetInt32((uint)date); //当前日期为0
+                request.GetItem(105).SetInt32((uint)startPos); //起始位置
                 request.GetItem(20046).SetInt32((uint)searchDirection);//获取方向
                 request.GetItem(20047).SetInt32((uint)dataCount); //每次获取数据条数
 
@@ -2136,6 +2143,8 @@ namespace Alnonex.Service.H5Sdk
                     if (marketInfo == null)
                     {
                         UcfContext.LogInfo("该市场行情基本信息无法获取：GetTickByDirection");
+                        request.Dispose();
+                        response.Dispose();
                         return;
                     }
                     HQType checkHQType = marketInfo.HQTypeGroup.FirstOrDefault(q => spotData.HqTypeCode.Contains(q.HQTypeCode));
@@ -2300,7 +2309,7 @@ namespace Alnonex.Service.H5Sdk
                     {
                         // Takes the callback off every other market's trade push before adding
                         // this code.
-                        TryRemoveTrans(callBackFunc);
+                        TryRemoveTrans(callBackFunc, formatedMic);
                         IRecord spotRecord = spotCodeGroup.AddRecord();
                         spotRecord.GetItem(48).SetString(item.SecuCode);
                         spotRecord.GetItem(167).SetString(mic);
@@ -2556,6 +2565,8 @@ namespace Alnonex.Service.H5Sdk
                 if (marketInfo == null)
                 {
                     UcfContext.LogInfo("该市场行情基本信息无法获取：GetKlineByRange");
+                    requestHsCommMessage1.Dispose();
+                    answerHsCommMessage1.Dispose();
                     return null;
                 }
                 HQType checkHQType = marketInfo.HQTypeGroup.FirstOrDefault();
@@ -2573,7 +2584,7 @@ namespace Alnonex.Service.H5Sdk
                     trend.wavgPx = Convert.ToDecimal(priceRcd1.GetItem(50).GetInt64(0)) / changScale;
                     // Turns cumulative turnover into per-minute values. For example, readings of
                     // 1200 and then 1500 give 1200 and 300.
-                    decimal tmp1 = (decimal)(int)priceRcd1.GetItem(8504).GetInt64(0);
+                    decimal tmp1 = (decimal)(long)priceRcd1.GetItem(8504).GetInt64(0);
                     trend.businessBalance = tmp1 - balance;
                     balance = tmp1;
 
@@ -2581,7 +2592,7 @@ namespace Alnonex.Service.H5Sdk
                     // The same cumulative-to-per-minute conversion is applied to volume.
                     trend.businessAmount = tmp - total;
 
-                    if (total == (decimal)-1.0000000000 && isExist)
+                    if (iR == 0 && isExist)
                     {
                         total = tmp;
                     }
@@ -2625,6 +2636,8 @@ namespace Alnonex.Service.H5Sdk
                 if (marketInfo == null)
                 {
                     UcfContext.LogInfo("该市场行情基本信息无法获取：GetKlineByRange");
+                    requestHsCommMessage1.Dispose();
+                    answerHsCommMessage1.Dispose();
                     return null;
                 }
                 HQType checkHQType =marketInfo.HQTypeGroup.FirstOrDefault();
@@ -2653,7 +2666,7 @@ namespace Alnonex.Service.H5Sdk
                     trend.hqPx = Convert.ToDecimal((int)priceRcd1.GetItem(44).GetInt32(0)) / changScale;
                     trend.wavgPx = Convert.ToDecimal((long)priceRcd1.GetItem(50).GetInt64(0)) / changScale;
 
-                    decimal tmp1 = (decimal)(int)priceRcd1.GetItem(8504).GetInt64(0);
+                    decimal tmp1 = (decimal)(long)priceRcd1.GetItem(8504).GetInt64(0);
                     trend.businessBalance = tmp1 - balance;
                     balance = tmp1;
 
@@ -2783,7 +2796,7 @@ namespace Alnonex.Service.H5Sdk
                         H5SessionList[0].Port = tmpport;
 
                         session.AsyncConnect(tmpip, tmpport);
-                        serviceIndex++;
+                        serviceIndex = ri + 1;
                         break;
                     }
                 }

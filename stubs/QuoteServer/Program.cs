@@ -263,7 +263,7 @@ class QuoteServer
         FillGroup(a.Body, 20050, sent);
     }
 
-    /// <summary>The trades of day 20041 (0 = the latest): 20047 from the start (6005 Forward) or the end.</summary>
+    /// <summary>The trades of day 20041 (0 = the latest): 20047 from the start (6005 Forward) or the end, past the first 105 (6005) in that direction.</summary>
     static void Trades(HsCommMessage q, HsCommMessage a)
     {
         JsonObject s = Sec(q);
@@ -273,7 +273,8 @@ class QuoteServer
         List<JsonObject> trades = day == null ? new List<JsonObject>() : s["trades"][day].AsArray().Select(t => t.AsObject()).ToList();
         int count = (int)q.GetItem(20047).GetInt32(0);
         bool forward = q.FunctionID == 6005 && q.GetItem(20046).GetInt32(0) == 1;
-        FillGroup(a.Body, 106, forward ? trades.Take(count) : trades.TakeLast(count));
+        int skip = q.FunctionID == 6005 ? (int)q.GetItem(105).GetInt32(0) : 0;
+        FillGroup(a.Body, 106, forward ? trades.Skip(skip).Take(count) : trades.SkipLast(skip).TakeLast(count));
     }
 
     static void Feed()

@@ -15,7 +15,7 @@ namespace Alnonex.Service.H5Sdk.Tests
     public class PushTests
     {
         private readonly QuoteFixture fixture;
-        private static readonly SpotSecu Zgpa = new SpotSecu("601318", "XSHG"), Zsyh = new SpotSecu("600036", "XSHG"), Payh = new SpotSecu("000001", "XSHE");
+        private static readonly SpotSecu Zgpa = new SpotSecu("601318", "XSHG"), Zsyh = new SpotSecu("600036", "XSHG"), Payh = new SpotSecu("000001", "XSHE"), Wka = new SpotSecu("000002", "XSHE");
 
         public PushTests(QuoteFixture fixture)
         {
@@ -52,11 +52,12 @@ namespace Alnonex.Service.H5Sdk.Tests
             Assert.Equal(("中国平安", 5m), (pushed.ProdName, pushed.lastVol));
             Assert.Equal(price, QuoteService.GetSpotQuote(Zgpa).last);
 
-            QuoteService.OverSpotSubList(new[] { Payh }, pushes.Callback);
+            QuoteService.OverSpotSubList(new[] { Payh, Wka }, pushes.Callback);
             TradeUntilPushed("000001", pushes, Last);
+            TradeUntilPushed("000002", pushes, Last);
             Assert.False(TradeIsPushed("601318", pushes, "600036", sentinel, Last));
 
-            QuoteService.CancelSpotSubList(new[] { Payh }, pushes.Callback);
+            QuoteService.CancelSpotSubList(new[] { Payh, Wka }, pushes.Callback);
             Thread.Sleep(300);
             int before = pushes.Count(p => p.ProdCode == "000001");
             fixture.Trade("000001");
@@ -120,12 +121,13 @@ namespace Alnonex.Service.H5Sdk.Tests
             QuoteService.GetLatestTick(spot, 1, 0, 100);
             Assert.Equal(price, spot.Transactions.Single().hqPx);
 
-            QuoteService.OverSpotTransList(new[] { Payh }, trades.Callback);
+            QuoteService.OverSpotTransList(new[] { Payh, Wka }, trades.Callback);
             TradeUntilPushed("000001", trades, TradePrice);
+            TradeUntilPushed("000002", trades, TradePrice);
             Assert.False(TradeIsPushed("601318", trades, "600036", sentinel, TradePrice));
 
             QuoteService.AddSpotTransList(new[] { Payh }, other.Callback);
-            QuoteService.CancelSpotTrans(new[] { Payh }, trades.Callback);
+            QuoteService.CancelSpotTrans(new[] { Payh, Wka }, trades.Callback);
             Thread.Sleep(300);
             price = TradeUntilPushed("000001", other, TradePrice);
             Assert.False(trades.Has(p => TradePrice(p) == price));
@@ -145,7 +147,7 @@ namespace Alnonex.Service.H5Sdk.Tests
         }
 
         [Fact]
-        public void ConnectionLoss_RaisesFail_ThenSwitchesToTheNextService()
+        public void ConnectionLoss_RaisesFail_ThenSwitchesToTheNextService_AndBackAfterTheLast()
         {
             int fails = 0, reconnectFails = 0;
             EventHandler onFail = (s, e) => fails++, onReconnectFail = (s, e) => reconnectFails++;
@@ -158,6 +160,10 @@ namespace Alnonex.Service.H5Sdk.Tests
             Assert.True(fails > 0 && reconnectFails > 0);
             Assert.Equal((fixture.A2.Ip, fixture.A2.Port), (fixture.Sessions[0].Ip, fixture.Sessions[0].Port));
             Assert.Equal(10.5m, QuoteService.GetSpotQuote(new SpotSecu("600000", "XSHG")).last);
+
+            fixture.A = new StandInServer(fixture.A.Ip, "A", port: fixture.A.Port);
+            fixture.A2.Dispose();
+            QuoteFixture.Until(() => QuoteService.GetServerInfo(fixture.A.Ip, fixture.A.Port.ToString(), 1000)?.SrvName == "A", timeout: 20000);
         }
 
         [Fact]

@@ -209,6 +209,8 @@ namespace Alnonex.Service.H5Sdk.Tests
             Assert.Equal(new[] { 300000m, 250000m, 250000m }, today.Select(t => t.businessAmount));
             Assert.Equal((20261211, 10.215m), (today[1].marketDate, today[1].avgPx));
             Assert.All(QuoteService.SyncGetTrend("XSHG", "600000", 0, 1, 0, false), t => Assert.Equal(20261210, t.marketDate));
+            Assert.Equal(new[] { 931, 932 }, QuoteService.SyncGetTrend("XSHG", "600000", 0, 0, 0, true).Select(t => t.minTime));
+            Assert.Equal(new[] { 1560000000m, 783000000m }, QuoteService.SyncGetTrend("XSHG", "601318", 0, 0, 0, false).Select(t => t.businessBalance));
         }
 
         [Fact]
@@ -230,13 +232,15 @@ namespace Alnonex.Service.H5Sdk.Tests
         }
 
         [Fact]
-        public void TradesByDirection_ReadFromTheStartOfTheAskedDay()
+        public void TradesByDirection_ReadFromTheAskedPositionOfTheAskedDay()
         {
             SpotData spot = QuoteService.GetSpotQuote(Pfyh);
             QuoteService.GetTickByDirection(spot, 20261210, 0, SearchDirection.Forward, 1, 100);
             Assert.Equal((93001L, 10.05m, 200m, 3u), (spot.Transactions.Single().businessTime, spot.Transactions[0].hqPx, spot.Transactions[0].businessAmount, spot.Transactions[0].businessCount));
             QuoteService.GetTickByDirection(spot, 20261210, 0, SearchDirection.Backward, 1, 100);
             Assert.Equal(93105L, spot.Transactions[0].businessTime);
+            QuoteService.GetTickByDirection(spot, 20261210, 1, SearchDirection.Backward, 1, 100);
+            Assert.Equal(93001L, spot.Transactions[0].businessTime);
         }
 
         [Fact]

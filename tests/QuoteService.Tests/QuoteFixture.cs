@@ -21,10 +21,10 @@ namespace Alnonex.Service.H5Sdk.Tests
         public readonly string Name, Ip;
         public readonly ushort Port;
 
-        public StandInServer(string ip, string name, int maxSessions = 100)
+        public StandInServer(string ip, string name, int maxSessions = 100, int port = 0)
         {
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "QuoteServer.dll"), "--listen", ip + ":0",
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "QuoteServer.dll"), "--listen", ip + ":" + port,
                 "--data", Path.Combine(AppContext.BaseDirectory, "data", "quotes.json"), "--name", name, "--max-sessions", maxSessions.ToString() })
                 info.ArgumentList.Add(arg);
             process = Process.Start(info);
@@ -58,7 +58,8 @@ namespace Alnonex.Service.H5Sdk.Tests
     /// </summary>
     public class QuoteFixture : IDisposable
     {
-        public readonly StandInServer A, A2, B, Full, WrongPassword;
+        public StandInServer A;
+        public readonly StandInServer A2, B, Full, WrongPassword;
         public readonly List<H5Session> Sessions;
         public readonly List<string> Errors = new List<string>(), ServerNames = new List<string>();
         public int ConnectSuccesses;
