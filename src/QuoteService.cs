@@ -524,9 +524,9 @@ namespace Alnonex.Service.H5Sdk
     
             }
         
-            int kmodeList = Convert.ToInt32(requestHsCommMessage.GetItem(20061).GetInt32(0));
+            int kmodeFlag = Convert.ToInt32(requestHsCommMessage.GetItem(20061).GetInt32(0));
 
-            switch (kmodeList)
+            switch (kmodeFlag)
             {
                 case 0:
                     kline.kmode = Kmode.Normal;
@@ -664,9 +664,9 @@ namespace Alnonex.Service.H5Sdk
 
             }
 
-            int kmodeList = Convert.ToInt32(requestHsCommMessage.GetItem(20061).GetInt32(0));
+            int kmodeFlag = Convert.ToInt32(requestHsCommMessage.GetItem(20061).GetInt32(0));
 
-            switch (kmodeList)
+            switch (kmodeFlag)
             {
                 case 0:
                     kline.kmode = Kmode.Normal;
@@ -764,20 +764,20 @@ namespace Alnonex.Service.H5Sdk
             if (string.IsNullOrEmpty(mic) || !eventDic.ContainsKey(formatedMic))
                 return new List<SpotSecu>();
 
-            IHsCommMessage myHundunMsg = eventDic[formatedMic].Session.CreateMessage(3, 2003, 0);
-            myHundunMsg.GetItem(167).SetString(mic);
+            IHsCommMessage requestHsCommMessage = eventDic[formatedMic].Session.CreateMessage(3, 2003, 0);
+            requestHsCommMessage.GetItem(167).SetString(mic);
 
-            IHsCommMessage msgCallBack = eventDic[formatedMic].Session.SyncCall(myHundunMsg, 10000);
-            myHundunMsg.Dispose();
-            myHundunMsg = null;
+            IHsCommMessage answerHsCommMessage = eventDic[formatedMic].Session.SyncCall(requestHsCommMessage, 10000);
+            requestHsCommMessage.Dispose();
+            requestHsCommMessage = null;
 
-            IRecord recordCallBack = msgCallBack.GetBody();
+            IRecord answerRecord = answerHsCommMessage.GetBody();
 
-            string businessFlag = recordCallBack.GetItem(20018).GetString(0);
+            string businessFlag = answerRecord.GetItem(20018).GetString(0);
 
             List<SpotSecu> myspotSecu = new List<SpotSecu>();
 
-            IGroup spotGroup = recordCallBack.GetGroup(20030);
+            IGroup spotGroup = answerRecord.GetGroup(20030);
 
             if (spotGroup != null)
             {
@@ -820,8 +820,8 @@ namespace Alnonex.Service.H5Sdk
                     }
                 }
             }
-            msgCallBack.Dispose();
-            msgCallBack = null;
+            answerHsCommMessage.Dispose();
+            answerHsCommMessage = null;
             return myspotSecu;
         }
 
@@ -886,9 +886,9 @@ namespace Alnonex.Service.H5Sdk
             spotCodeGroup = answerHsCommMessage.GetGroup(20030);
             if (spotCodeGroup != null)
             {
-                int sportCount = spotCodeGroup.RecordCount;
+                int spotCount = spotCodeGroup.RecordCount;
                 SpotData spotData = null;
-                for (int j = 0; j < sportCount; j++)
+                for (int j = 0; j < spotCount; j++)
                 {
                     spotData = SpotDataFromRecord(spotCodeGroup.GetRecord(j));
                     spotData.levelMode = eventDic[formatedMic].QuoteLevel;
@@ -1178,17 +1178,17 @@ namespace Alnonex.Service.H5Sdk
             IHsCommMessage requestHsCommMessage = session.CreateMessage(3, 5001, 0);
             if (prodGrp != null)
             {
-                IGroup qPGrp = requestHsCommMessage.SetGroup(20070);
+                IGroup prodGroup = requestHsCommMessage.SetGroup(20070);
                 foreach (StockBase stockBaseItem in prodGrp)
                 {
-                    IRecord qPRcd = qPGrp.AddRecord();
-                    qPRcd.GetItem(48).SetString(stockBaseItem.ProdCode);
-                    qPRcd.GetItem(167).SetString(stockBaseItem.HqTypeCode);
+                    IRecord prodRecord = prodGroup.AddRecord();
+                    prodRecord.GetItem(48).SetString(stockBaseItem.ProdCode);
+                    prodRecord.GetItem(167).SetString(stockBaseItem.HqTypeCode);
                 }
             }
-            IGroup fRmGrp = requestHsCommMessage.SetGroup(20071);
-            IRecord rmRcd = fRmGrp.AddRecord();
-            rmRcd.GetItem(167).SetString(formatedMic);
+            IGroup marketGroup = requestHsCommMessage.SetGroup(20071);
+            IRecord marketRecord = marketGroup.AddRecord();
+            marketRecord.GetItem(167).SetString(formatedMic);
             if (!string.IsNullOrEmpty(sortFieldName))
                 requestHsCommMessage.GetItem(20066).SetString(sortFieldName);
             requestHsCommMessage.GetItem(50002).SetInt32(0);
@@ -1197,22 +1197,22 @@ namespace Alnonex.Service.H5Sdk
             requestHsCommMessage.GetItem(102).SetInt8((byte)sortType);
             
             IHsCommMessage answerHsCommMessage = session.SyncCall(requestHsCommMessage, 10000); //同步请求
-            IGroup qsGrp = answerHsCommMessage.GetGroup(20070);
+            IGroup sortedGroup = answerHsCommMessage.GetGroup(20070);
             List<StockBase> prodCodeGrp = new List<StockBase>();
-            if (qsGrp != null)
+            if (sortedGroup != null)
             {
-                IRecord qsRcd = null;
-                for (int i = 0; i < qsGrp.RecordCount; i++)
+                IRecord sortedRecord = null;
+                for (int i = 0; i < sortedGroup.RecordCount; i++)
                 {
                     StockBase stockBase = new StockBase();
-                    qsRcd = qsGrp.GetRecord(i);
-                    stockBase.ProdCode = qsRcd.GetItem(48).GetString(0);
-                    stockBase.HqTypeCode = qsRcd.GetItem(167).GetString(0);
+                    sortedRecord = sortedGroup.GetRecord(i);
+                    stockBase.ProdCode = sortedRecord.GetItem(48).GetString(0);
+                    stockBase.HqTypeCode = sortedRecord.GetItem(167).GetString(0);
                     // A name from the lookup tree takes precedence over the name the server
                     // returns.
                     string pyname = pairCodeName.GetValue(stockBase.ProdCode);
                     if (pyname == null)
-                    pyname = qsRcd.GetItem(55).GetString(0);
+                    pyname = sortedRecord.GetItem(55).GetString(0);
                     stockBase.ProdName = pyname;
                     prodCodeGrp.Add(stockBase);
                 }
@@ -1592,7 +1592,7 @@ namespace Alnonex.Service.H5Sdk
             List<MarketInfo> marketInfoCol = new List<MarketInfo>();
 
             foreach (string micItem in micGroup)
-                marketInfoCol.Add(GetMarkeyDataByMic(micItem));
+                marketInfoCol.Add(GetMarketInfoByMic(micItem));
 
             // Replaces the cache that every price conversion reads its scale from. It must be
             // filled before quotes or bars are parsed.
@@ -1733,9 +1733,9 @@ namespace Alnonex.Service.H5Sdk
                     return false;
                 }
                 
-                uint a = responseHsCommMessage.GetHead().GetItem(19).GetInt32(0);//GetReturnCode
+                uint returnCode = responseHsCommMessage.GetHead().GetItem(19).GetInt32(0);//GetReturnCode
                 string strErrMsg = responseHsCommMessage.GetHead().GetItem(20).GetString(0);//GetErrorInfo)
-                if (a != 0)
+                if (returnCode != 0)
                 {
                     return false;
                 }
@@ -1860,7 +1860,7 @@ namespace Alnonex.Service.H5Sdk
         }
         public static IHsCommMessage CreateRequest(int businessId, int functionId, int packetType, string ip, string port)
         {
-            H5Session hsession = GetISessionByIpPort(ip, port);
+            H5Session hsession = GetH5SessionByIpPort(ip, port);
             if (hsession != null && hsession.Session != null)
                 return hsession.Session.CreateMessage(businessId, functionId, packetType);
 
@@ -1885,7 +1885,7 @@ namespace Alnonex.Service.H5Sdk
 
         public static IHsCommMessage SynGetResponse(IHsCommMessage request, string ip, string port, int timeout)
         {
-            H5Session hsession = GetISessionByIpPort(ip, port);
+            H5Session hsession = GetH5SessionByIpPort(ip, port);
             if (hsession != null && hsession.Session != null)
                 return hsession.Session.SyncCall(request, timeout); //同步请求
 
@@ -1899,7 +1899,7 @@ namespace Alnonex.Service.H5Sdk
         /// </summary>
         /// <param name="mic">市场码</param>
         /// <returns>市场信息对象</returns>
-        private static MarketInfo GetMarkeyDataByMic(string mic)
+        private static MarketInfo GetMarketInfoByMic(string mic)
         {
             MarketInfo marketInfo = new MarketInfo();
             MarketMessageHandler handleritem = eventDic[mic];
@@ -1909,9 +1909,9 @@ namespace Alnonex.Service.H5Sdk
             lock (handleritem)
             {
                 IHsCommMessage requestHsCommMessage = session.CreateMessage(3, 2002, 0);
-                IGroup groupQuotationInfo1 = requestHsCommMessage.SetGroup(30065);
-                IRecord recordInfo1 = groupQuotationInfo1.AddRecord();
-                recordInfo1.GetItem(20018).SetString(mic);
+                IGroup requestGroup = requestHsCommMessage.SetGroup(30065);
+                IRecord requestRecord = requestGroup.AddRecord();
+                requestRecord.GetItem(20018).SetString(mic);
                 IHsCommMessage answerHsCommMessage = session.SyncCall(requestHsCommMessage, 10000); //同步请求
                 IGroup groupQuotationInfo = answerHsCommMessage.GetGroup(30065);
                 if (groupQuotationInfo != null)
@@ -1931,7 +1931,7 @@ namespace Alnonex.Service.H5Sdk
             return eventDic.Values.FirstOrDefault(x => x.Session != null && x.Session.PeerIP == ip && x.Session.PeerPort.ToString() == port);
         }
 
-        private static H5Session GetISessionByIpPort(string ip, string port)
+        private static H5Session GetH5SessionByIpPort(string ip, string port)
         {
             // Matches on the session's current address, which measurement and reconnects may
             // change.
@@ -2019,16 +2019,16 @@ namespace Alnonex.Service.H5Sdk
             if (branchGrp != null)
             {
                 Finance financeTmp = null;
-                IRecord FinanceRecord = null;
+                IRecord financeRecord = null;
                 for (int i = 0; i < branchGrp.RecordCount; i++)
                 {
-                    FinanceRecord = branchGrp.GetRecord(i);
+                    financeRecord = branchGrp.GetRecord(i);
                     financeTmp = new Finance();
-                    financeTmp.FinanceMic = FinanceRecord.GetItem(20018).GetString(0);
-                    financeTmp.FinanceName = FinanceRecord.GetItem(20019).GetString(0);
-                    financeTmp.InitDate = (int)FinanceRecord.GetItem(75).GetInt32(0);
-                    financeTmp.BusinessTime = (int)FinanceRecord.GetItem(20014).GetInt32(0);
-                    financeTmp.Time = (int)FinanceRecord.GetItem(20146).GetInt32(0);
+                    financeTmp.FinanceMic = financeRecord.GetItem(20018).GetString(0);
+                    financeTmp.FinanceName = financeRecord.GetItem(20019).GetString(0);
+                    financeTmp.InitDate = (int)financeRecord.GetItem(75).GetInt32(0);
+                    financeTmp.BusinessTime = (int)financeRecord.GetItem(20014).GetInt32(0);
+                    financeTmp.Time = (int)financeRecord.GetItem(20146).GetInt32(0);
 
                     serverInfo.FinanceGrp.Add(financeTmp);
 
@@ -2444,38 +2444,38 @@ namespace Alnonex.Service.H5Sdk
         /// <returns></returns>
         private static SpotData TransDataFromRecord(IRecord record)
         {
-            SpotData transaction = new SpotData();
-            transaction.ProdCode = record.GetItem(48).GetString(0);
-            transaction.ProdName = ChangeEncoding(record.GetItem(55).GetRawData(0));
+            SpotData transData = new SpotData();
+            transData.ProdCode = record.GetItem(48).GetString(0);
+            transData.ProdName = ChangeEncoding(record.GetItem(55).GetRawData(0));
             string tmpHqTypeCode = record.GetItem(167).GetString(0);
-            transaction.HqTypeCode = tmpHqTypeCode;
+            transData.HqTypeCode = tmpHqTypeCode;
             // An unmapped market prefix throws here, where SpotDataFromRecord uses -1 instead.
-            transaction.MarketNo = H5CommonData.MicMarketNoDic[tmpHqTypeCode.Split('.')[0]];
-            if (transaction.Transactions == null)
-                transaction.Transactions = new List<Transaction>();
+            transData.MarketNo = H5CommonData.MicMarketNoDic[tmpHqTypeCode.Split('.')[0]];
+            if (transData.Transactions == null)
+                transData.Transactions = new List<Transaction>();
             else
-                transaction.Transactions.Clear();
+                transData.Transactions.Clear();
 
-            IGroup record3 = record.GetGroup(20134);
-            IRecord record4 = null;
-            Transaction toutdata = null;
+            IGroup tradeGroup = record.GetGroup(20134);
+            IRecord tradeRecord = null;
+            Transaction transaction = null;
             // A missing trade group throws here.
-            for (int j = 0; j < record3.RecordCount; j++)
+            for (int j = 0; j < tradeGroup.RecordCount; j++)
             {
-                record4 = record3.GetRecord(j);
-                toutdata = new Transaction();
-                toutdata.businessTime = (Int64)(int)record4.GetItem(20014).GetInt32(0);
+                tradeRecord = tradeGroup.GetRecord(j);
+                transaction = new Transaction();
+                transaction.businessTime = (Int64)(int)tradeRecord.GetItem(20014).GetInt32(0);
                 // Pushed trades use a fixed price scale of 1000 and a fixed lot size of 100, not
                 // the market info. For example, a raw price of 10500 becomes 10.5.
-                toutdata.hqPx = Convert.ToDecimal(record4.GetItem(44).GetInt32(0)) / 1000;
-                toutdata.businessAmount = Convert.ToDecimal(record4.GetItem(387).GetInt64(0)) / 100;
-                toutdata.businessCount = record4.GetItem(8503).GetInt32(0);
-                toutdata.businessDirection = (int)record4.GetItem(109).GetInt32(0);
-                toutdata.transKind = (int)record4.GetItem(20135).GetInt32(0);
+                transaction.hqPx = Convert.ToDecimal(tradeRecord.GetItem(44).GetInt32(0)) / 1000;
+                transaction.businessAmount = Convert.ToDecimal(tradeRecord.GetItem(387).GetInt64(0)) / 100;
+                transaction.businessCount = tradeRecord.GetItem(8503).GetInt32(0);
+                transaction.businessDirection = (int)tradeRecord.GetItem(109).GetInt32(0);
+                transaction.transKind = (int)tradeRecord.GetItem(20135).GetInt32(0);
 
-                transaction.Transactions.Insert(0, toutdata);
+                transData.Transactions.Insert(0, transaction);
             }
-            return transaction;
+            return transData;
         }
 
 
@@ -2539,22 +2539,22 @@ namespace Alnonex.Service.H5Sdk
             string formatedMic = H5CommonData.FormatMicString(type);
             ISession session = eventDic[formatedMic].Session;
             List<Trend> trends = new List<Trend>();
-            IHsCommMessage requestHsCommMessage1 = session.CreateMessage(3, 6001, 0);
-            requestHsCommMessage1.GetItem(48).SetString(code);
-            requestHsCommMessage1.GetItem(167).SetString(type);
-            requestHsCommMessage1.GetItem(20041).SetInt32(date);
-            requestHsCommMessage1.GetItem(20015).SetInt32(crc);
-            requestHsCommMessage1.GetItem(20042).SetInt32(dateOffset);
-            requestHsCommMessage1.GetItem(10014).SetInt32(minTime);
+            IHsCommMessage requestHsCommMessage = session.CreateMessage(3, 6001, 0);
+            requestHsCommMessage.GetItem(48).SetString(code);
+            requestHsCommMessage.GetItem(167).SetString(type);
+            requestHsCommMessage.GetItem(20041).SetInt32(date);
+            requestHsCommMessage.GetItem(20015).SetInt32(crc);
+            requestHsCommMessage.GetItem(20042).SetInt32(dateOffset);
+            requestHsCommMessage.GetItem(10014).SetInt32(minTime);
 
-            IHsCommMessage answerHsCommMessage1 = session.SyncCall(requestHsCommMessage1, 10000);
-            IGroup priceGrp1 = answerHsCommMessage1.GetGroup(20043);
-            uint recordTmp1 = answerHsCommMessage1.GetItem(20041).GetInt32(0);
-            int pxPrec1 = Convert.ToInt32(answerHsCommMessage1.GetItem(72).GetInt32(0));
+            IHsCommMessage answerHsCommMessage = session.SyncCall(requestHsCommMessage, 10000);
+            IGroup priceGrp = answerHsCommMessage.GetGroup(20043);
+            uint recordTmp1 = answerHsCommMessage.GetItem(20041).GetInt32(0);
+            int pxPrec1 = Convert.ToInt32(answerHsCommMessage.GetItem(72).GetInt32(0));
 
-            if (priceGrp1 != null)
+            if (priceGrp != null)
             {
-                IRecord priceRcd1;
+                IRecord priceRcd;
                 Trend trend;
                 decimal total = (decimal)0.0000000000;
                 decimal balance = (decimal)0.0000000000;
@@ -2565,46 +2565,46 @@ namespace Alnonex.Service.H5Sdk
                 if (marketInfo == null)
                 {
                     UcfContext.LogInfo("该市场行情基本信息无法获取：GetKlineByRange");
-                    requestHsCommMessage1.Dispose();
-                    answerHsCommMessage1.Dispose();
+                    requestHsCommMessage.Dispose();
+                    answerHsCommMessage.Dispose();
                     return null;
                 }
                 HQType checkHQType = marketInfo.HQTypeGroup.FirstOrDefault();
                 int changScale = checkHQType.PXScale == 0 ? 1000 : checkHQType.PXScale; //价格数据必须除以放大倍数
 
-                for (int iR = 0; iR < priceGrp1.RecordCount; iR++)
+                for (int iR = 0; iR < priceGrp.RecordCount; iR++)
                 {
-                    priceRcd1 = priceGrp1.GetRecord(iR);
+                    priceRcd = priceGrp.GetRecord(iR);
                     trend = new Trend();
-                    trend.marketDate = (int)priceRcd1.GetItem(230).GetInt32(0);
-                    trend.minTime = (int)priceRcd1.GetItem(10014).GetInt32(0);
-                    trend.hqPx = Convert.ToDecimal(priceRcd1.GetItem(44).GetInt32(0)) / changScale;
-                    trend.avgPx = Convert.ToDecimal(priceRcd1.GetItem(49).GetInt64(0)) / changScale;
+                    trend.marketDate = (int)priceRcd.GetItem(230).GetInt32(0);
+                    trend.minTime = (int)priceRcd.GetItem(10014).GetInt32(0);
+                    trend.hqPx = Convert.ToDecimal(priceRcd.GetItem(44).GetInt32(0)) / changScale;
+                    trend.avgPx = Convert.ToDecimal(priceRcd.GetItem(49).GetInt64(0)) / changScale;
 
-                    trend.wavgPx = Convert.ToDecimal(priceRcd1.GetItem(50).GetInt64(0)) / changScale;
+                    trend.wavgPx = Convert.ToDecimal(priceRcd.GetItem(50).GetInt64(0)) / changScale;
                     // Turns cumulative turnover into per-minute values. For example, readings of
                     // 1200 and then 1500 give 1200 and 300.
-                    decimal tmp1 = (decimal)(long)priceRcd1.GetItem(8504).GetInt64(0);
-                    trend.businessBalance = tmp1 - balance;
-                    balance = tmp1;
+                    decimal cumulativeBalance = (decimal)(long)priceRcd.GetItem(8504).GetInt64(0);
+                    trend.businessBalance = cumulativeBalance - balance;
+                    balance = cumulativeBalance;
 
-                    decimal tmp = Convert.ToDecimal(priceRcd1.GetItem(387).GetInt64(0));
+                    decimal cumulativeAmount = Convert.ToDecimal(priceRcd.GetItem(387).GetInt64(0));
                     // The same cumulative-to-per-minute conversion is applied to volume.
-                    trend.businessAmount = tmp - total;
+                    trend.businessAmount = cumulativeAmount - total;
 
                     if (iR == 0 && isExist)
                     {
-                        total = tmp;
+                        total = cumulativeAmount;
                     }
                     else
                     {
-                        total = tmp;
+                        total = cumulativeAmount;
                         trends.Add(trend);
                     }
                 }
             }
-            requestHsCommMessage1.Dispose();
-            answerHsCommMessage1.Dispose();
+            requestHsCommMessage.Dispose();
+            answerHsCommMessage.Dispose();
             return trends;
         }
 
@@ -2618,67 +2618,67 @@ namespace Alnonex.Service.H5Sdk
         {
             string formatedMic = H5CommonData.FormatMicString(HqTypeCode);
             ISession session = eventDic[formatedMic].Session;
-            IHsCommMessage requestHsCommMessage1 = session.CreateMessage(3, 6007, 0);
-            requestHsCommMessage1.GetItem(48).SetString(ProdCode);
-            requestHsCommMessage1.GetItem(167).SetString(HqTypeCode);
-            IHsCommMessage answerHsCommMessage1 = session.SyncCall(requestHsCommMessage1, 10000);
-            IGroup priceGrp1 = answerHsCommMessage1.GetGroup(20043);
+            IHsCommMessage requestHsCommMessage = session.CreateMessage(3, 6007, 0);
+            requestHsCommMessage.GetItem(48).SetString(ProdCode);
+            requestHsCommMessage.GetItem(167).SetString(HqTypeCode);
+            IHsCommMessage answerHsCommMessage = session.SyncCall(requestHsCommMessage, 10000);
+            IGroup priceGrp = answerHsCommMessage.GetGroup(20043);
             List<Trend> trends = new List<Trend>();
-            if (priceGrp1 != null)
+            if (priceGrp != null)
             {
-                IRecord priceRcd1;
+                IRecord priceRcd;
                 Trend trend;
                 decimal total = (decimal)0.0000000000;
                 decimal balance = (decimal)0.0000000000;
-                int t = 0;
+                int currentDate = 0;
 
                 MarketInfo marketInfo = allMarketGroup.FirstOrDefault(q => q.FinanceMic == formatedMic);
                 if (marketInfo == null)
                 {
                     UcfContext.LogInfo("该市场行情基本信息无法获取：GetKlineByRange");
-                    requestHsCommMessage1.Dispose();
-                    answerHsCommMessage1.Dispose();
+                    requestHsCommMessage.Dispose();
+                    answerHsCommMessage.Dispose();
                     return null;
                 }
                 HQType checkHQType =marketInfo.HQTypeGroup.FirstOrDefault();
                 int changScale = checkHQType.PXScale == 0 ? 1000 : checkHQType.PXScale; //价格数据必须除以放大倍数
 
-                for (int iR = 0; iR < priceGrp1.RecordCount; iR++)
+                for (int iR = 0; iR < priceGrp.RecordCount; iR++)
                 {
-                    priceRcd1 = priceGrp1.GetRecord(iR);
+                    priceRcd = priceGrp.GetRecord(iR);
                     trend = new Trend();
-                    trend.marketDate = (int)priceRcd1.GetItem(20041).GetInt32(0);
+                    trend.marketDate = (int)priceRcd.GetItem(20041).GetInt32(0);
                     // The first record sets the current day. When the date changes, the running
                     // totals reset to 0, so the first minute of each day keeps its own cumulative
                     // value.
-                    if (t == 0)
+                    if (currentDate == 0)
                     {
-                        t = trend.marketDate;
+                        currentDate = trend.marketDate;
                     }
-                    else if (t != trend.marketDate)
+                    else if (currentDate != trend.marketDate)
                     {
                         balance = (decimal)0.0000000000;
                         total = (decimal)0.0000000000;
 
-                        t = trend.marketDate;
+                        currentDate = trend.marketDate;
                     }
-                    trend.minTime = (int)priceRcd1.GetItem(10014).GetInt32(0);
-                    trend.hqPx = Convert.ToDecimal((int)priceRcd1.GetItem(44).GetInt32(0)) / changScale;
-                    trend.wavgPx = Convert.ToDecimal((long)priceRcd1.GetItem(50).GetInt64(0)) / changScale;
+                    trend.minTime = (int)priceRcd.GetItem(10014).GetInt32(0);
+                    trend.hqPx = Convert.ToDecimal((int)priceRcd.GetItem(44).GetInt32(0)) / changScale;
+                    trend.wavgPx = Convert.ToDecimal((long)priceRcd.GetItem(50).GetInt64(0)) / changScale;
 
-                    decimal tmp1 = (decimal)(long)priceRcd1.GetItem(8504).GetInt64(0);
-                    trend.businessBalance = tmp1 - balance;
-                    balance = tmp1;
+                    decimal cumulativeBalance = (decimal)(long)priceRcd.GetItem(8504).GetInt64(0);
+                    trend.businessBalance = cumulativeBalance - balance;
+                    balance = cumulativeBalance;
 
-                    decimal tmp = Convert.ToDecimal(priceRcd1.GetItem(387).GetInt64(0));
-                    trend.businessAmount = tmp - total;
+                    decimal cumulativeAmount = Convert.ToDecimal(priceRcd.GetItem(387).GetInt64(0));
+                    trend.businessAmount = cumulativeAmount - total;
 
-                    total = tmp;
+                    total = cumulativeAmount;
 
                     trends.Add(trend);
                 }
-                requestHsCommMessage1.Dispose();
-                answerHsCommMessage1.Dispose();
+                requestHsCommMessage.Dispose();
+                answerHsCommMessage.Dispose();
             }
             return trends;
         }
@@ -2706,13 +2706,13 @@ namespace Alnonex.Service.H5Sdk
             H5Session hsession = null;
             // Only L1 sessions are searched, matching on the peer ip and port against their
             // configured services.
-            foreach (H5Session Session in L1SessionCollection)
+            foreach (H5Session h5Session in L1SessionCollection)
             {
-                foreach (Service Service in Session.Services)
+                foreach (Service service in h5Session.Services)
                 {
-                    if (Service.Ip == session.PeerIP && Service.Port == session.PeerPort)
+                    if (service.Ip == session.PeerIP && service.Port == session.PeerPort)
                     {
-                        hsession = Session;
+                        hsession = h5Session;
                         break;
                     }
                 }
@@ -2726,14 +2726,14 @@ namespace Alnonex.Service.H5Sdk
             // OnH5ErrorData and leaves the connection status unchanged.
             if (!hsession.Session.Logon)
             {
-                ILoginAnsInfo o = hsession.Session.LoginByUser(hsession.User, hsession.Passwd, null);
-                if (o.HasError)
+                ILoginAnsInfo loginAnswer = hsession.Session.LoginByUser(hsession.User, hsession.Passwd, null);
+                if (loginAnswer.HasError)
                 {
-                    string EventArgs = o.Error;
-                    switch (o.Error)
+                    string errorText = loginAnswer.Error;
+                    switch (loginAnswer.Error)
                     {
                         case "Session Full":
-                            EventArgs = "行情服务器人数已满";
+                            errorText = "行情服务器人数已满";
                             UcfContext.LogError("行情服务器:" + hsession.Session.PeerIP.ToString() + "人数已满");
                             break;
                         default:
@@ -2742,7 +2742,7 @@ namespace Alnonex.Service.H5Sdk
                     }
 
                     if (OnH5ErrorData != null)
-                        OnH5ErrorData(EventArgs);//H5错误信息
+                        OnH5ErrorData(errorText);//H5错误信息
 
                     return;
                 }
@@ -2807,10 +2807,10 @@ namespace Alnonex.Service.H5Sdk
         private static void session_OnReceivedEvent(ISession session, IHsCommMessage response)
         {
             uint functionId = response.FunctionID;
-            byte[] mic2 = response.GetHead().GetItem(7).GetRawData(0);
+            byte[] micData = response.GetHead().GetItem(7).GetRawData(0);
             // The market code comes from header item 7. An empty code means every record carries
             // its own market code in item 167.
-            string mic = Encoding.ASCII.GetString(mic2);
+            string mic = Encoding.ASCII.GetString(micData);
 
             switch (functionId)
             {
@@ -2824,8 +2824,8 @@ namespace Alnonex.Service.H5Sdk
                     {
                         OnServerInitialized("QuoteService", new ServerInitializedEvent(servInfo));
                     }
-                    var temprs = String.Join(",", servInfo.FinanceGrp.Select(x => x.FinanceMic).ToArray());
-                    Trace.WriteLine(DateTime.Now.ToString() + " 市场初始化主推 " + session.PeerIP + temprs);
+                    var financeMics = String.Join(",", servInfo.FinanceGrp.Select(x => x.FinanceMic).ToArray());
+                    Trace.WriteLine(DateTime.Now.ToString() + " 市场初始化主推 " + session.PeerIP + financeMics);
                     break;
                     #endregion
                 case 1009://功能号1009表示用户权限改变
@@ -2839,21 +2839,21 @@ namespace Alnonex.Service.H5Sdk
                     #region
                     if (mic != "")
                     {
-                        IRecord record3 = response.GetBody().GetGroup(20030).GetRecord(0);
+                        IRecord record = response.GetBody().GetGroup(20030).GetRecord(0);
                         // With a header market code, only the first record is dispatched, and an
                         // unregistered market throws.
-                        eventDic[mic].RaiseTransAction(TransDataFromRecord(record3));
+                        eventDic[mic].RaiseTransAction(TransDataFromRecord(record));
                     }
                     else
                     {
-                        IGroup record3 = response.GetBody().GetGroup(20030);
+                        IGroup spotCodeGroup = response.GetBody().GetGroup(20030);
 
-                        if (record3 != null)
+                        if (spotCodeGroup != null)
                         {
-                            IRecord record4 = record3.GetRecord(0);
-                            string fMic = H5CommonData.FormatMicString(record4.GetItem(167).GetString(0));
+                            IRecord spotRecord = spotCodeGroup.GetRecord(0);
+                            string fMic = H5CommonData.FormatMicString(spotRecord.GetItem(167).GetString(0));
                             if (eventDic.ContainsKey(fMic))
-                                eventDic[fMic].RaiseTransAction(TransDataFromRecord(record4));
+                                eventDic[fMic].RaiseTransAction(TransDataFromRecord(spotRecord));
                         }
                     }
                     break;
