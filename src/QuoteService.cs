@@ -84,7 +84,6 @@ namespace Alnonex.Service.H5Sdk
 
                 IGroup spotCodeGroup = requestHsCommMessage.SetGroup(20030);
 
-                List<string> unSubList = new List<string>();
                 foreach (string key in handleritem.Subscribe.Keys)
                 {
                     IRecord spotRecord = spotCodeGroup.AddRecord();
@@ -178,7 +177,6 @@ namespace Alnonex.Service.H5Sdk
         private static int speed_OnFailEvent(Endpoint endpoint, VelocimetryErrorNo errorNo)
         {
             VelocityFailResult velocityResult = new VelocityFailResult();
-            velocityResult.endpointData = new h5Endpoint();
             velocityResult.endpointData = new h5Endpoint();
             velocityResult.endpointData.IP = endpoint.IP;
             velocityResult.endpointData.Port = endpoint.Port;
@@ -345,7 +343,6 @@ namespace Alnonex.Service.H5Sdk
             l2SessionObj.Disconnect();
             foreach (H5Session hsession in L2SessionCollection)
             {
-                List<string> unSubList = new List<string>();
                 foreach (Market market in hsession.Markets)
                 {
                     // Only markets still served at L2 and having a backup session are switched.
@@ -367,7 +364,6 @@ namespace Alnonex.Service.H5Sdk
                         // market over the new L1 session, so existing quote callbacks keep
                         // receiving data.
                         DropL2SubToL1(market.Mic);
-                        unSubList.Add(market.Mic);
 
                     }
                 }
@@ -800,7 +796,7 @@ namespace Alnonex.Service.H5Sdk
                                 ChiSpellingGroup = new List<ChiSpelling>()
                             });
 
-                            IGroup spellingGroup = (spotRecord).GetGroup(20122);
+                            IGroup spellingGroup = spotRecord.GetGroup(20122);
                             if (spellingGroup != null)
                             {
                                 IRecord spellingRcd = null;
@@ -1310,7 +1306,6 @@ namespace Alnonex.Service.H5Sdk
                 IGroup spotCodeGroup = requestHsCommMessage.SetGroup(20030);
 
 
-                List<string> registedReq = new List<string>();
                 foreach (SpotSecu item in spotList)
                 {
                     // Codes that are already subscribed only get the callback attached locally.
@@ -1325,7 +1320,6 @@ namespace Alnonex.Service.H5Sdk
                         spotRecord.GetItem(48).SetString(item.SecuCode);
                         spotRecord.GetItem(167).SetString(mic);
                         handleritem.Subscribe.TryAdd(item.SecuCode, callBackFunc);//DELEGATE
-                        registedReq.Add(item.SecuCode);
                     }
                 }
 
@@ -1364,7 +1358,6 @@ namespace Alnonex.Service.H5Sdk
 
                 IGroup spotCodeGroup = requestHsCommMessage.SetGroup(20030);
 
-                List<string> registedReq = new List<string>();
                 foreach (SpotSecu item in spotList)
                 {
                     if (handleritem.Subscribe.ContainsKey(item.SecuCode))
@@ -1380,7 +1373,6 @@ namespace Alnonex.Service.H5Sdk
                         spotRecord.GetItem(48).SetString(item.SecuCode);
                         spotRecord.GetItem(167).SetString(mic);
                         handleritem.Subscribe.TryAdd(item.SecuCode, callBackFunc);//DELEGATE
-                        registedReq.Add(item.SecuCode);
                     }
                 }
 
@@ -1621,12 +1613,11 @@ namespace Alnonex.Service.H5Sdk
             // The market code is used as given, without FormatMicString.
             ISession session = eventDic[mic].Session;
             MsgFile msgFile = new MsgFile();
-            string codingt = codeType;
             IHsCommMessage requestHsCommMessage = session.CreateMessage(3, 2001, 0); //请求包
             requestHsCommMessage.GetItem(20011).SetInt32(fileType);
             // The file name is encoded with codeType, which defaults to gbk, and the name in the
             // answer is decoded the same way.
-            byte[] filename = System.Text.Encoding.GetEncoding(codingt).GetBytes(reqFileName);
+            byte[] filename = System.Text.Encoding.GetEncoding(codeType).GetBytes(reqFileName);
             requestHsCommMessage.GetItem(16001).SetRawData(filename, 0);
             requestHsCommMessage.GetItem(20013).SetInt32(length);
             requestHsCommMessage.GetItem(20015).SetInt32(crc);
@@ -1643,7 +1634,7 @@ namespace Alnonex.Service.H5Sdk
                 msgFile.ErrorNo = (int)answerHsCommMessage.GetItem(20016).GetInt32(0);
                 msgFile.FileType = (int)fileType;
                 byte[] filenames = answerHsCommMessage.GetItem(16001).GetRawData(0);
-                msgFile.FileName = System.Text.Encoding.GetEncoding(codingt).GetString(filenames);
+                msgFile.FileName = System.Text.Encoding.GetEncoding(codeType).GetString(filenames);
                 msgFile.FileLength = (int)answerHsCommMessage.GetItem(20013).GetInt32(0);
                 msgFile.FileOffSet = (long)answerHsCommMessage.GetItem(20012).GetInt64(0);
                 msgFile.CRC = (int)answerHsCommMessage.GetItem(20015).GetInt32(0);
@@ -1676,8 +1667,7 @@ namespace Alnonex.Service.H5Sdk
                 return "";
             }
             ISession session = connectSession.Session;
-            IHsCommMessage requestHsCommMessage = null;
-            requestHsCommMessage = session.CreateMessage(3, 2001, 0);
+            IHsCommMessage requestHsCommMessage = session.CreateMessage(3, 2001, 0);
             requestHsCommMessage.GetItem(20011).SetInt32(fileType);
             byte[] filename = System.Text.Encoding.GetEncoding("gbk").GetBytes(reqFileName);
             requestHsCommMessage.GetItem(16001).SetRawData(filename, 0);
@@ -1704,7 +1694,7 @@ namespace Alnonex.Service.H5Sdk
             answerHsCommMessage.Dispose();
             // An empty payload is returned as an empty string. Otherwise the bytes are decoded as
             // gbk.
-            if (file.Length - 0 == 0)
+            if (file.Length == 0)
             {
                 return "";
             }
@@ -1734,14 +1724,13 @@ namespace Alnonex.Service.H5Sdk
                 }
                 
                 uint returnCode = responseHsCommMessage.GetHead().GetItem(19).GetInt32(0);//GetReturnCode
-                string strErrMsg = responseHsCommMessage.GetHead().GetItem(20).GetString(0);//GetErrorInfo)
                 if (returnCode != 0)
                 {
                     return false;
                 }
                 return true;
             }
-            catch (H5SessionException ex)
+            catch (H5SessionException)
             {
                 return false;
             }
@@ -1996,7 +1985,7 @@ namespace Alnonex.Service.H5Sdk
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return marketInfo;
             }
@@ -2061,8 +2050,6 @@ namespace Alnonex.Service.H5Sdk
                 // query.
                 int lastQueryMinuteTime = DateTime.Now.Minute; //之前已拉取数据的结束时间点
 
-                DateTime tmptime3 = DateTime.Now;
-                int maxtime = tmptime3.AddMinutes(durationMins).Minute;
 
                 request.GetItem(20041).SetInt32(0);  //当前日期为0
                 request.GetItem(105).SetInt32((uint)lastQueryMinuteTime); //发起连续查询的时间点
@@ -2096,7 +2083,7 @@ namespace Alnonex.Service.H5Sdk
                     {
                         subRecordTmp = subGroup.GetRecord(r);
                         Transaction transaction = new Transaction();
-                        transaction.businessTime = (Int64)(int)subRecordTmp.GetItem(20014).GetInt32(0);
+                        transaction.businessTime = (int)subRecordTmp.GetItem(20014).GetInt32(0);
                         transaction.hqPx = Convert.ToDecimal(subRecordTmp.GetItem(44).GetInt32(0)) / changScale;
                         transaction.businessAmount = Convert.ToDecimal(subRecordTmp.GetItem(387).GetInt64(0)) / sharesPerHand;
                         transaction.businessCount = subRecordTmp.GetItem(8503).GetInt32(0);
@@ -2154,7 +2141,7 @@ namespace Alnonex.Service.H5Sdk
                     {
                         subRecordTmp = subGroup.GetRecord(r);
                         Transaction transaction = new Transaction();
-                        transaction.businessTime = (Int64)(int)subRecordTmp.GetItem(20014).GetInt32(0);
+                        transaction.businessTime = (int)subRecordTmp.GetItem(20014).GetInt32(0);
                         transaction.hqPx = Convert.ToDecimal(subRecordTmp.GetItem(44).GetInt32(0)) / changScale;
                         transaction.businessAmount = Convert.ToDecimal(subRecordTmp.GetItem(387).GetInt64(0)) / sharesPerHand;
                         transaction.businessCount = subRecordTmp.GetItem(8503).GetInt32(0);
@@ -2248,7 +2235,6 @@ namespace Alnonex.Service.H5Sdk
                 requestHsCommMessage.GetItem(13).SetInt32(1); //设置开关量
 
                 IGroup spotCodeGroup = requestHsCommMessage.SetGroup(20030);
-                List<string> registedReq = new List<string>();
 
                 foreach (SpotSecu item in spotList)
                 {
@@ -2264,7 +2250,6 @@ namespace Alnonex.Service.H5Sdk
                         spotRecord.GetItem(48).SetString(item.SecuCode);
                         spotRecord.GetItem(167).SetString(mic);
                         handleritem.Transaction.TryAdd(item.SecuCode, callBackFunc);//DELEGATE
-                        registedReq.Add(item.SecuCode);
                     }
                 }
 
@@ -2297,7 +2282,6 @@ namespace Alnonex.Service.H5Sdk
                 requestHsCommMessage.GetItem(13).SetInt32(1); //设置开关量
 
                 IGroup spotCodeGroup = requestHsCommMessage.SetGroup(20030);
-                List<string> registedReq = new List<string>();
 
                 foreach (SpotSecu item in spotList)
                 {
@@ -2314,7 +2298,6 @@ namespace Alnonex.Service.H5Sdk
                         spotRecord.GetItem(48).SetString(item.SecuCode);
                         spotRecord.GetItem(167).SetString(mic);
                         handleritem.Transaction.TryAdd(item.SecuCode, callBackFunc);//DELEGATE
-                        registedReq.Add(item.SecuCode);
                     }
                 }
 
@@ -2464,7 +2447,7 @@ namespace Alnonex.Service.H5Sdk
             {
                 tradeRecord = tradeGroup.GetRecord(j);
                 transaction = new Transaction();
-                transaction.businessTime = (Int64)(int)tradeRecord.GetItem(20014).GetInt32(0);
+                transaction.businessTime = (int)tradeRecord.GetItem(20014).GetInt32(0);
                 // Pushed trades use a fixed price scale of 1000 and a fixed lot size of 100, not
                 // the market info. For example, a raw price of 10500 becomes 10.5.
                 transaction.hqPx = Convert.ToDecimal(tradeRecord.GetItem(44).GetInt32(0)) / 1000;
@@ -2549,15 +2532,13 @@ namespace Alnonex.Service.H5Sdk
 
             IHsCommMessage answerHsCommMessage = session.SyncCall(requestHsCommMessage, 10000);
             IGroup priceGrp = answerHsCommMessage.GetGroup(20043);
-            uint recordTmp1 = answerHsCommMessage.GetItem(20041).GetInt32(0);
-            int pxPrec1 = Convert.ToInt32(answerHsCommMessage.GetItem(72).GetInt32(0));
 
             if (priceGrp != null)
             {
                 IRecord priceRcd;
                 Trend trend;
-                decimal total = (decimal)0.0000000000;
-                decimal balance = (decimal)0.0000000000;
+                decimal total = 0m;
+                decimal balance = 0m;
 
                 // Here the market info is looked up by the formatted market code, not by the raw
                 // one.
@@ -2584,7 +2565,7 @@ namespace Alnonex.Service.H5Sdk
                     trend.wavgPx = Convert.ToDecimal(priceRcd.GetItem(50).GetInt64(0)) / changScale;
                     // Turns cumulative turnover into per-minute values. For example, readings of
                     // 1200 and then 1500 give 1200 and 300.
-                    decimal cumulativeBalance = (decimal)(long)priceRcd.GetItem(8504).GetInt64(0);
+                    decimal cumulativeBalance = (long)priceRcd.GetItem(8504).GetInt64(0);
                     trend.businessBalance = cumulativeBalance - balance;
                     balance = cumulativeBalance;
 
@@ -2628,8 +2609,8 @@ namespace Alnonex.Service.H5Sdk
             {
                 IRecord priceRcd;
                 Trend trend;
-                decimal total = (decimal)0.0000000000;
-                decimal balance = (decimal)0.0000000000;
+                decimal total = 0m;
+                decimal balance = 0m;
                 int currentDate = 0;
 
                 MarketInfo marketInfo = allMarketGroup.FirstOrDefault(q => q.FinanceMic == formatedMic);
@@ -2657,8 +2638,8 @@ namespace Alnonex.Service.H5Sdk
                     }
                     else if (currentDate != trend.marketDate)
                     {
-                        balance = (decimal)0.0000000000;
-                        total = (decimal)0.0000000000;
+                        balance = 0m;
+                        total = 0m;
 
                         currentDate = trend.marketDate;
                     }
@@ -2666,7 +2647,7 @@ namespace Alnonex.Service.H5Sdk
                     trend.hqPx = Convert.ToDecimal((int)priceRcd.GetItem(44).GetInt32(0)) / changScale;
                     trend.wavgPx = Convert.ToDecimal((long)priceRcd.GetItem(50).GetInt64(0)) / changScale;
 
-                    decimal cumulativeBalance = (decimal)(long)priceRcd.GetItem(8504).GetInt64(0);
+                    decimal cumulativeBalance = (long)priceRcd.GetItem(8504).GetInt64(0);
                     trend.businessBalance = cumulativeBalance - balance;
                     balance = cumulativeBalance;
 
