@@ -490,31 +490,31 @@ namespace Alnonex.Service.H5Sdk
 
             switch (periodFlag)
             {
-                case 1:
+                case (int)Peroid.Day:
                     kline.peroid = Peroid.Day;
                     break;
-                case 2:
+                case (int)Peroid.Week:
                     kline.peroid = Peroid.Week;
                     break;
-                case 3:
+                case (int)Peroid.Month:
                     kline.peroid = Peroid.Month;
                     break;
-                case 4:
+                case (int)Peroid.Season:
                     kline.peroid = Peroid.Season;
                     break;
-                case 5:
+                case (int)Peroid.Year:
                     kline.peroid = Peroid.Year;
                     break;
-                case 6:
+                case (int)Peroid.Min1:
                     kline.peroid = Peroid.Min1;
                     break;
-                case 7:
+                case (int)Peroid.Min5:
                     kline.peroid = Peroid.Min5;
                     break;
-                case 8:
+                case (int)Peroid.Min15:
                     kline.peroid = Peroid.Min15;
                     break;
-                case 9:
+                case (int)Peroid.Min30:
                     kline.peroid = Peroid.Min30;
                     break;
     
@@ -524,13 +524,13 @@ namespace Alnonex.Service.H5Sdk
 
             switch (kmodeFlag)
             {
-                case 0:
+                case (int)Kmode.Normal:
                     kline.kmode = Kmode.Normal;
                     break;
-                case 1:
+                case (int)Kmode.Foward:
                     kline.kmode = Kmode.Foward;
                     break;
-                case 2:
+                case (int)Kmode.back:
                     kline.kmode = Kmode.back;
                     break;
                     
@@ -630,31 +630,31 @@ namespace Alnonex.Service.H5Sdk
 
             switch (periodFlag)
             {
-                case 1:
+                case (int)Peroid.Day:
                     kline.peroid = Peroid.Day;
                     break;
-                case 2:
+                case (int)Peroid.Week:
                     kline.peroid = Peroid.Week;
                     break;
-                case 3:
+                case (int)Peroid.Month:
                     kline.peroid = Peroid.Month;
                     break;
-                case 4:
+                case (int)Peroid.Season:
                     kline.peroid = Peroid.Season;
                     break;
-                case 5:
+                case (int)Peroid.Year:
                     kline.peroid = Peroid.Year;
                     break;
-                case 6:
+                case (int)Peroid.Min1:
                     kline.peroid = Peroid.Min1;
                     break;
-                case 7:
+                case (int)Peroid.Min5:
                     kline.peroid = Peroid.Min5;
                     break;
-                case 8:
+                case (int)Peroid.Min15:
                     kline.peroid = Peroid.Min15;
                     break;
-                case 9:
+                case (int)Peroid.Min30:
                     kline.peroid = Peroid.Min30;
                     break;
 
@@ -664,13 +664,13 @@ namespace Alnonex.Service.H5Sdk
 
             switch (kmodeFlag)
             {
-                case 0:
+                case (int)Kmode.Normal:
                     kline.kmode = Kmode.Normal;
                     break;
-                case 1:
+                case (int)Kmode.Foward:
                     kline.kmode = Kmode.Foward;
                     break;
-                case 2:
+                case (int)Kmode.back:
                     kline.kmode = Kmode.back;
                     break;
 
@@ -1012,31 +1012,31 @@ namespace Alnonex.Service.H5Sdk
                 // Any status text not listed leaves tradeStatus at its default value.
                 switch (record.GetItem(10135).GetString(0))
                 {
-                    case "START":
+                    case TradeStatusConst.START:
                         quoteData.tradeStatus = TradeStatus.T_START;
                         break;
-                    case "PRETR":
+                    case TradeStatusConst.PRETR:
                         quoteData.tradeStatus = TradeStatus.T_PRETR;
                         break;
-                    case "OCALL":
+                    case TradeStatusConst.OCALL:
                         quoteData.tradeStatus = TradeStatus.T_OCALL;
                         break;
-                    case "TRADE":
+                    case TradeStatusConst.TRADE:
                         quoteData.tradeStatus = TradeStatus.T_TRADE;
                         break;
-                    case "HALT":
+                    case TradeStatusConst.HALT:
                         quoteData.tradeStatus = TradeStatus.T_HALT;
                         break;
-                    case "SUSP":
+                    case TradeStatusConst.SUSP:
                         quoteData.tradeStatus = TradeStatus.T_SUSP;
                         break;
-                    case "BREAK":
+                    case TradeStatusConst.BREAK:
                         quoteData.tradeStatus = TradeStatus.T_BREAK;
                         break;
-                    case "POSTR":
+                    case TradeStatusConst.POSTR:
                         quoteData.tradeStatus = TradeStatus.T_POSTR;
                         break;
-                    case "ENDTR":
+                    case TradeStatusConst.ENDTR:
                         quoteData.tradeStatus = TradeStatus.T_ENDTR;
                         break;
                 }

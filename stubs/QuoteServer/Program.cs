@@ -92,7 +92,7 @@ class QuoteServer
                 lock (gate)
                     Answer(client, request, answer);
                 client.Send(answer);
-                if (request.FunctionID == 9001 && client.LoggedOn)
+                if (request.FunctionID == Session.LogonFunction && client.LoggedOn)
                     client.Send(new HsCommMessage(3, 1001, PacketKind.Push));
             }
         }
@@ -106,8 +106,8 @@ class QuoteServer
     {
         switch (q.FunctionID)
         {
-            case 9001: Logon(client, q, a); break;
-            case 9002: a.GetItem(1).SetInt32((uint)clients.Count(c => c.LoggedOn)); break;
+            case Session.LogonFunction: Logon(client, q, a); break;
+            case Session.LoadFunction: a.GetItem(1).SetInt32((uint)clients.Count(c => c.LoggedOn)); break;
             case 1004: ServerInfo(a); break;
             case 2001: MsgFile(q, a); break;
             case 2002:
