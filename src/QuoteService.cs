@@ -65,8 +65,8 @@ namespace Alnonex.Service.H5Sdk
         {
             string formatedMic = H5CommonData.FormatMicString(mic);
 
-            // Throws KeyNotFoundException if the market was never registered through
-            // GetMarketDataList or SDKLogin. Callers must pass a configured market code.
+            // Throws KeyNotFoundException if SDKLogin registered no session for the market.
+            // Callers must pass a configured market code.
             MarketMessageHandler handleritem = eventDic[formatedMic];
             // Takes the same lock as AsyncAddSubRequest and TryRemoveSubscribe, so the
             // subscription set cannot change while the request is being built.
